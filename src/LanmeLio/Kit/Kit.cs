@@ -1,4 +1,14 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
@@ -103,4 +113,158 @@ namespace LanmeLio.Kit
     /// Line is value 0 and so the default ChartKind.
     /// </summary>
     internal enum ChartKind { Line, Bars }
+    // JSON through the framework's serializer; every parse error becomes a FormatException.
+    internal static class Json
+    {
+        public static object Parse(string text)
+        {
+            try { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(text); }
+            catch (ArgumentException ex) { throw new FormatException(ex.Message, ex); }
+            catch (InvalidOperationException ex) { throw new FormatException(ex.Message, ex); }
+        }
+
+        static object Get(object o, string key)
+        {
+            IDictionary<string, object> d = o as IDictionary<string, object>;
+            object v;
+            return d != null && d.TryGetValue(key, out v) ? v : null;
+        }
+
+        public static string Str(object o, string key) { return Get(o, key) as string; }
+        public static bool Bool(object o, string key) { return Get(o, key) as bool? ?? false; }
+        public static IDictionary<string, object> Obj(object o, string key) { return Get(o, key) as IDictionary<string, object>; }
+        public static IEnumerable<object> Arr(object o, string key) { return Get(o, key) as IEnumerable<object> ?? new object[0]; }
+
+        public static double? Num(object o, string key)
+        {
+            object v = Get(o, key);
+            if (v == null || v is string || v is bool || !(v is IConvertible)) return null;
+            return Convert.ToDouble(v, CultureInfo.InvariantCulture);
+        }
+
+        public static string Serialize(object value, bool indent)
+        {
+            StringBuilder sb = new StringBuilder();
+            Write(sb, value, indent ? "\n" : null);
+            return sb.ToString();
+        }
+
+        // nl is null for compact output, else the line break plus the current indent.
+        static void Write(StringBuilder sb, object v, string nl)
+        {
+            string inner = nl == null ? null : nl + "  ";
+            if (v == null) sb.Append("null");
+            else if (v is string) Quote(sb, (string)v);
+            else if (v is bool) sb.Append((bool)v ? "true" : "false");
+            else if (v is double || v is float) sb.Append(Convert.ToDouble(v).ToString("R", CultureInfo.InvariantCulture));
+            else if (v is IConvertible) sb.Append(Convert.ToString(v, CultureInfo.InvariantCulture));
+            else if (v is IDictionary)
+            {
+                IDictionary d = (IDictionary)v;
+                sb.Append('{');
+                int n = 0;
+                foreach (DictionaryEntry e in d)
+                {
+                    sb.Append(n++ > 0 ? "," : "").Append(inner);
+                    Quote(sb, e.Key.ToString());
+                    sb.Append(nl == null ? ":" : ": ");
+                    Write(sb, e.Value, inner);
+                }
+                sb.Append(n > 0 ? nl : "").Append('}');
+            }
+            else
+            {
+                sb.Append('[');
+                int n = 0;
+                foreach (object x in (IEnumerable)v) { sb.Append(n++ > 0 ? "," : "").Append(inner); Write(sb, x, inner); }
+                sb.Append(n > 0 ? nl : "").Append(']');
+            }
+        }
+
+        static void Quote(StringBuilder sb, string s)
+        {
+            sb.Append('"');
+            foreach (char c in s)
+            {
+                if (c == '"' || c == '\\') sb.Append('\\').Append(c);
+                else if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
+                else sb.Append(c);
+            }
+            sb.Append('"');
+        }
+    }
+
+    // An ordered JSON object for Json.Serialize.
+    internal sealed class JsonObject : OrderedDictionary { }
+
+    internal static class Fmt
+    {
+        public static string Plural(int n, string one, string many)
+        {
+            return n.ToString("N0", CultureInfo.InvariantCulture) + " " + (n == 1 ? one : many);
+        }
+    }
+
+    // Name and version from the assembly attributes, and the site the texts name.
+    internal static class AppInfo
+    {
+        public static string ProductName { get { return Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyProductAttribute>().Product; } }
+        public static string Version { get { return Assembly.GetExecutingAssembly().GetName().Version.ToString(3); } }
+        public static string SiteUrl(string path) { return "https://lanmelio.com" + path; }
+    }
+
+    // Site links carry the model and battery part only.
+    internal static class SiteLinks
+    {
+        public static Dictionary<string, string> P(params string[] pairs)
+        {
+            Dictionary<string, string> p = new Dictionary<string, string>();
+            for (int i = 0; i + 1 < pairs.Length; i += 2)
+                if (!string.IsNullOrEmpty(pairs[i + 1])) p[pairs[i]] = pairs[i + 1];
+            return p;
+        }
+
+        public static string Go(string page, Dictionary<string, string> p)
+        {
+            string q = p == null || p.Count == 0 ? ""
+                : "?" + string.Join("&", p.Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value)));
+            return AppInfo.SiteUrl("/" + page) + q;
+        }
+    }
+
+    internal static class Links
+    {
+        public static void Open(IWin32Window owner, string url)
+        {
+            try { using (Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })) { } }
+            catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException || ex is FileNotFoundException)
+            {
+                MessageBox.Show(owner, "Could not open the link: " + ex.Message + "\n\n" + url, AppInfo.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+        }
+    }
+
+    // The laptop's maker and model.
+    internal sealed class MachineInfo
+    {
+        public string Maker { get; set; }
+        public string Model { get; set; }
+    }
+
+    // Start options and the error log.
+    internal static class KitProgram
+    {
+        public static string CaptureDir { get; set; }
+        public static bool Background { get; set; }
+
+        public static void LogError(Exception ex)
+        {
+            try
+            {
+                Directory.CreateDirectory(Fleet.Paths.DataDir);
+                File.AppendAllText(Path.Combine(Fleet.Paths.DataDir, "errors.log"), DateTime.Now.ToString("u", CultureInfo.InvariantCulture) + " " + ex + Environment.NewLine);
+            }
+            catch (Exception) { /* the log must never throw */ }
+        }
+    }
 }
