@@ -547,7 +547,7 @@ namespace LanmeLio.Fleet
                         // warning.
                         bool worn = r.Wear.Value >= settings.WearThreshold - 0.05;
                         bool close = !worn && r.Wear.Value >= Math.Max(5, settings.WearThreshold - 10);
-                        Tone wt = worn ? Tone.Bad : (close ? Tone.Warn : Tone.Ok);
+                        Tone wt = worn ? Tone.Bad : (close ? Tone.Warn : Tone.Good);
                         string pct = Health.Pct(r.Wear.Value);
                         // The width of "100%" is reserved whatever the value, so every row's bar
                         // ends at the same x.

@@ -49,7 +49,7 @@ namespace LanmeLio.Fleet {
         private bool rendered;
 
         public MainWindow(bool demo)
-            : base(MarkStyle.Fleet) {
+            : base(MarkGlyph.Fleet) {
             this.startDemo = demo;
             InitialSize = new Size(1280, 860);
             MinimumWindowSize = new Size(860, 600);

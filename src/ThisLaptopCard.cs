@@ -296,7 +296,7 @@ namespace LanmeLio.Fleet
                 {
                     // The bar is amber from 10 points below the limit, but never below 5. A limit
                     // of 30 gives amber from 20. A limit of 10 gives amber from 5.
-                    Tone t = rec.Wear.Value >= s.WearThreshold - 0.05 ? Tone.Bad : (rec.Wear.Value >= Math.Max(5, s.WearThreshold - 10) ? Tone.Warn : Tone.Ok);
+                    Tone t = rec.Wear.Value >= s.WearThreshold - 0.05 ? Tone.Bad : (rec.Wear.Value >= Math.Max(5, s.WearThreshold - 10) ? Tone.Warn : Tone.Good);
                     // The bar is full at 60% wear, the highest limit the settings stepper allows.
                     // For example, 30% wear fills half.
                     Ui.Bar(gr, new RectangleF(tx, tile.Bottom - T.F(12), w - T.F(24), T.F(5)), rec.Wear.Value / 60.0, Palette.Of(t), Palette.Card);
