@@ -120,7 +120,7 @@ namespace Fleet.Tests
         {
             SettingsCard card = new SettingsCard(T);
             List<string> calls = new List<string>();
-            card.ThresholdsChanged = (wear, cycles) => calls.Add(wear + "/" + cycles);
+            card.ThresholdsChanged = (w, c) => calls.Add(w + "/" + c);
             card.FormatChanged = f => calls.Add(f.ToString());
             card.Size = new Size(T.S(600), card.MeasureHeight(T.S(600)));
             FleetSettings s = new FleetSettings { WearThreshold = 40, CycleThreshold = 1000, Format = DbFormat.Csv };
