@@ -136,6 +136,28 @@ namespace Fleet.Tests
         }
 
         [Fact]
+        public void RemovedRowsAndAClearedDatabaseStaySoAfterSaveAndLoad()
+        {
+            var db = new FleetDb(false);
+            db.Add(Report("BR-00000000G1", 10, 100, 2), null);
+            db.Add(Report("BR-00000000G2", 12, 100), null);
+            List<FleetRecord> rows = db.Records.Where(r => r.ReportId == "BR-00000000G1").ToList();
+            Assert.Equal(2, db.Remove(rows));
+            Assert.Equal(0, db.Remove(rows));
+            db.Save();
+            var next = new FleetDb(false);
+            next.Load();
+            Assert.Equal("BR-00000000G2", next.Records.Single().ReportId);
+
+            next.Clear();
+            next.Save();
+            var empty = new FleetDb(false);
+            empty.Load();
+            Assert.Null(empty.LoadProblem);
+            Assert.Empty(empty.Records);
+        }
+
+        [Fact]
         public void AnUnreadableDatabaseIsMovedAsideAtTheNextSave()
         {
             Directory.CreateDirectory(Paths.DataDir);

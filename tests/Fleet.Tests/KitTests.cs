@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -10,8 +11,8 @@ using Xunit;
 
 namespace Fleet.Tests
 {
-    // The table and the settings card on the demo fleet, driven the way a user drives them:
-    // clicks and keys go through the controls' own protected handlers.
+    // The window, the summary, the table and the settings card on the demo fleet, driven the way
+    // a user drives them: clicks and keys go through the controls' own protected handlers.
     public class KitTests
     {
         static readonly Theme T = new Theme();
@@ -113,6 +114,43 @@ namespace Fleet.Tests
             Call(table, "OnGotFocus", EventArgs.Empty);
             Call(table, "OnKeyDown", new KeyEventArgs(Keys.Delete));
             Assert.Same(table.View[25], removed.Single());
+        }
+
+        // Started as Program.Main starts it with --demo --capture DIR.
+        [Fact]
+        public void TheDemoWindowStartsCapturesItselfAndCloses()
+        {
+            string old = KitProgram.CaptureDir, dir = Path.Combine(Path.GetTempPath(), "fleet-capture-" + Guid.NewGuid().ToString("N"));
+            KitProgram.CaptureDir = dir;
+            try
+            {
+                MainWindow window = new MainWindow(true);
+                Application.Run(window);
+                Assert.True(new FileInfo(Directory.GetFiles(dir, "*.png").Single()).Length > 0);
+                Assert.Equal("Demo fleet · 27 batteries · 4 need replacement", window.Header.Subtitle);
+            }
+            finally
+            {
+                KitProgram.CaptureDir = old;
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void TheSummaryGroupsTheDemoFleetByModelAndPart()
+        {
+            FleetDb db = Demo();
+            List<ModelGroup> groups = ModelGroup.Build(db.Records, db.Settings);
+            // Most replacements first, then most to watch, then the larger group, then the name.
+            Assert.Equal(new[]
+            {
+                "Dell Inc. Latitude 5420 DELL 7FHHV1A 1/1", "LENOVO ThinkPad E14 Gen 2 L19M3PD1 1/1",
+                "LENOVO ThinkPad X1 Carbon Gen 9 5B10W13975 1/0", "LENOVO ThinkPad T480 01AV421 1/0",
+                "HP EliteBook 840 G8 Notebook PC BN03XL 0/1", "LENOVO ThinkPad T14 Gen 2 5B10W13930 0/1",
+                "LENOVO ThinkPad T480 SB10K97580 0/1", "Microsoft Corporation Surface Laptop 4 DYNM03 0/0"
+            }, groups.Select(g => g.Laptop + " " + g.PartName + " " + g.Replace + "/" + g.Watch));
+            // Maker, model and part only: no report ID or asset tag leaves the program.
+            Assert.Equal("https://lanmelio.com/battery?maker=Dell%20Inc.&model=Latitude%205420&mtm=0A1F&pn=7FHHV1A&wh=54", groups[0].BatteryLink());
         }
 
         [Fact]

@@ -239,6 +239,7 @@ namespace LanmeLio.Kit
             try { using (Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })) { } }
             catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException || ex is FileNotFoundException)
             {
+                if (KitProgram.CaptureDir != null || KitProgram.Background) return;
                 MessageBox.Show(owner, "Could not open the link: " + ex.Message + "\n\n" + url, AppInfo.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
