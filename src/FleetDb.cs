@@ -82,7 +82,9 @@ namespace LanmeLio.Fleet
                     // The new name adds local date and time to the second, so repeated failures
                     // get distinct names.
                     try { File.Move(bad, bad + ".unreadable-" + DateTime.Now.ToString("yyyyMMdd-HHmmss")); }
-                    catch (IOException) { /* nothing else to do */ }
+                    // Saving over a file that could not be moved aside would lose it, so the
+                    // problem stays and the save fails.
+                    catch (IOException ex) { throw new IOException("The unreadable database file could not be moved aside: " + ex.Message, ex); }
                 }
                 // Cleared here so only the first Save after a failed Load moves a file.
                 LoadProblem = null;

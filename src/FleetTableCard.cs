@@ -227,8 +227,8 @@ namespace LanmeLio.Fleet
                                  : LanmeLio.Kit.Fmt.Plural(all.Count, "battery", "batteries");
             LayoutChildren();
             Invalidate();
-            // Only filter, search and page changes ask the host to re-measure. SetData, SetSort,
-            // the Filter setter and header clicks do not.
+            // Only filter, search, page and header-click changes ask the host to re-measure.
+            // SetData, SetSort and the Filter setter do not.
             if (notify && HeightChanged != null) HeightChanged();
         }
 
@@ -675,7 +675,7 @@ namespace LanmeLio.Fleet
                     if (sort == c.Sort.Value) desc = !desc;
                     else { sort = c.Sort.Value; desc = sort == SortBy.Status || sort == SortBy.Wear || sort == SortBy.Cycles || sort == SortBy.Tested; }
                     page = 0;
-                    Rebuild(false);
+                    Rebuild(true);
                 }
                 return;
             }

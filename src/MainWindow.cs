@@ -513,7 +513,7 @@ namespace LanmeLio.Fleet {
                     string text = r.Summary;
                     // Only the first error is appended to keep the message short.
                     if (r.Errors.Count > 0) text = text + " " + r.Errors[0];
-                    Tone tone = r.Added + r.Updated > 0 ? (r.Failed > 0 || r.NotReports > 0 ? Tone.Info : Tone.Good) : (r.Duplicates > 0 ? Tone.Bad : Tone.Info);
+                    Tone tone = r.Added + r.Updated > 0 ? (r.Failed > 0 || r.NotReports > 0 ? Tone.Info : Tone.Good) : (r.Failed > 0 || r.NotReports > 0 ? Tone.Bad : Tone.Info);
                     ShowResult(tone, text, null, null);
                 },
                 delegate(Exception ex) {

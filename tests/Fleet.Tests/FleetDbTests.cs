@@ -166,6 +166,13 @@ namespace Fleet.Tests
             db.Load();
             Assert.NotNull(db.LoadProblem);
             db.Add(Report("BR-00000000E1", 5, 10), null);
+            // While the file cannot be moved aside, the save fails and the file stays as it was.
+            DateTime now = DateTime.Now;
+            var blocked = Enumerable.Range(0, 10).Select(i => Paths.JsonDb + ".unreadable-" + now.AddSeconds(i).ToString("yyyyMMdd-HHmmss")).ToList();
+            blocked.ForEach(p => Directory.CreateDirectory(p));
+            Assert.Throws<IOException>(() => db.Save());
+            Assert.Equal("{ not json", File.ReadAllText(Paths.JsonDb));
+            blocked.ForEach(p => Directory.Delete(p));
             db.Save();
             Assert.Single(Directory.GetFiles(Paths.DataDir, "fleet.json.unreadable-*"));
             var again = new FleetDb(false);

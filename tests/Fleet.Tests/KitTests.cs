@@ -108,7 +108,8 @@ namespace Fleet.Tests
             Call(next, "OnClick", EventArgs.Empty);
             Assert.True(prev.Enabled);
             Assert.False(next.Enabled);
-            Assert.Equal(4, heights);
+            // The blank search, both header clicks and the page change asked too.
+            Assert.Equal(6, heights);
             List<FleetRecord> removed = null;
             table.Remove = rows => removed = rows;
             Call(table, "OnGotFocus", EventArgs.Empty);
