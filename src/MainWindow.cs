@@ -71,8 +71,8 @@ namespace LanmeLio.Fleet {
 
             table = new FleetTableCard(T);
             table.HeightChanged = Relayout;
-            table.OpenBattery = r => Links.Open(this, Links2.Battery(r));
-            table.OpenLaptop = r => Links.Open(this, Links2.Laptop(r));
+            table.OpenBattery = r => Links.Open(this, FleetLinks.Battery(r));
+            table.OpenLaptop = r => Links.Open(this, FleetLinks.Laptop(r));
             table.Remove = RemoveRows;
 
             summary = new ItemsCard(T, "Replacement summary by model and part");

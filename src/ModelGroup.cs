@@ -49,11 +49,11 @@ namespace LanmeLio.Fleet
         // Battery page link with the model prefilled from the group's newest row.
         public string BatteryLink()
         {
-            return Links2.Battery(Maker, Model, ProductCode, PartName, DesignMWh);
+            return FleetLinks.Battery(Maker, Model, ProductCode, PartName, DesignMWh);
         }
     }
 
-    internal static class Links2
+    internal static class FleetLinks
     {
         public static string Battery(string maker, string model, string mtm, string partName, long? designMWh)
         {
