@@ -55,10 +55,10 @@ namespace LanmeLio.Fleet {
             MinimumWindowSize = new Size(860, 600);
             PrivacyText = "Battery Fleet Manager works with files only and never uses the network. A battery report holds the laptop maker and model, the battery part, capacities, wear, cycle count, chemistry and the test date, with a random report ID and an optional asset tag you type. It never contains serial numbers, user or computer names. The fleet database stays in your local app data folder. Links open lanmelio.com in your browser with the model and battery part only.";
 
-            saveButton = AddHeaderButton("Save report", "\uE74E", ButtonKind.Primary, "Save this laptop's battery report file (Ctrl+S)", SaveReportFile);
-            importButton = AddHeaderButton("Import", "\uE8E5", ButtonKind.Secondary, "Import report files or a whole folder (Ctrl+O)", ShowImportMenu);
-            exportButton = AddHeaderButton("Export", "\uE72D", ButtonKind.Secondary, "Export to CSV for Excel or a printable report (Ctrl+E)", ShowExportMenu);
-            demoButton = AddHeaderButton("Demo", "\uE768", ButtonKind.Secondary, "Switch between the demo fleet and your database", ToggleDemo);
+            saveButton = AddHeaderButton("Save report", Glyphs.Save, ButtonKind.Primary, "Save this laptop's battery report file (Ctrl+S)", SaveReportFile);
+            importButton = AddHeaderButton("Import", Glyphs.Open, ButtonKind.Secondary, "Import report files or a whole folder (Ctrl+O)", ShowImportMenu);
+            exportButton = AddHeaderButton("Export", Glyphs.Share, ButtonKind.Secondary, "Export to CSV for Excel or a printable report (Ctrl+E)", ShowExportMenu);
+            demoButton = AddHeaderButton("Demo", Glyphs.Play, ButtonKind.Secondary, "Switch between the demo fleet and your database", ToggleDemo);
             AddStandardButtons("/apps/battery-fleet-manager");
 
             demoNotice = new NoticeCard(T);
@@ -179,7 +179,7 @@ namespace LanmeLio.Fleet {
                     delegate(Exception ex) {
                         KitProgram.LogError(ex);
                         ShowMessage(Tone.Bad, "Could not open the battery database", ex.Message)
-                            .AddAction("Try again", ButtonKind.Primary, "\uE72C", delegate { Open(false); });
+                            .AddAction("Try again", ButtonKind.Primary, Glyphs.Refresh, delegate { Open(false); });
                     });
             }
         }
@@ -287,10 +287,10 @@ namespace LanmeLio.Fleet {
                 note.Add(Fmt.Plural(g.Count, "battery", "batteries") + " in the fleet");
                 it.Detail = string.Join(" · ", note.ToArray());
                 ModelGroup captured = g;
-                it.WithAction("Find battery", "\uE7BF", delegate { Links.Open(this, captured.BatteryLink()); });
+                it.WithAction("Find battery", Glyphs.Cart, delegate { Links.Open(this, captured.BatteryLink()); });
                 items.Add(it);
             }
-            if (groups.Count > 8) items.Add(new Item(Tone.Neutral, Fmt.Plural(groups.Count - 8, "more model", "more models"), "See all of them in the table (sort by Laptop).") { Glyph = "\uE712" });
+            if (groups.Count > 8) items.Add(new Item(Tone.Neutral, Fmt.Plural(groups.Count - 8, "more model", "more models"), "See all of them in the table (sort by Laptop).") { Glyph = Glyphs.More });
             summary.EmptyText = "The summary appears once reports are imported.";
             summary.TitleNote = total > 0 ? replace + " of " + total + " need replacement" : null;
             summary.SetItems(items);

@@ -36,8 +36,8 @@ namespace LanmeLio.Fleet
             cycles = new Stepper(t, "or more charge cycles than", 100, 3000, 50, 500, false,
                                  v => v.ToString("N0", CultureInfo.InvariantCulture), "3,000");
             format = new Segmented(t, "Save the database as", "JSON", "CSV");
-            openFolder = new FlatButton(t, "Open folder", ButtonKind.Link, "\uE8E5");
-            clear = new FlatButton(t, "Clear database…", ButtonKind.Secondary, "\uE711");
+            openFolder = new FlatButton(t, "Open folder", ButtonKind.Link, Glyphs.Open);
+            clear = new FlatButton(t, "Clear database…", ButtonKind.Secondary, Glyphs.Cancel);
             openFolder.Compact = clear.Compact = true;
 
             wear.ValueChanged += (s, e) => Changed();

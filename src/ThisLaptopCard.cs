@@ -58,11 +58,11 @@ namespace LanmeLio.Fleet
             };
             Controls.Add(tag);
 
-            save = new FlatButton(t, "Save report file…", ButtonKind.Primary, "\uE74E");
-            add = new FlatButton(t, "Add to the fleet", ButtonKind.Secondary, "\uE896");
-            usb = new FlatButton(t, "Save to USB drive", ButtonKind.Secondary, "\uE88E");
-            demoButton = new FlatButton(t, "Show demo", ButtonKind.Primary, "\uE768");
-            importButton = new FlatButton(t, "Import reports…", ButtonKind.Secondary, "\uE8E5");
+            save = new FlatButton(t, "Save report file…", ButtonKind.Primary, Glyphs.Save);
+            add = new FlatButton(t, "Add to the fleet", ButtonKind.Secondary, Glyphs.Download);
+            usb = new FlatButton(t, "Save to USB drive", ButtonKind.Secondary, Glyphs.Usb);
+            demoButton = new FlatButton(t, "Show demo", ButtonKind.Primary, Glyphs.Play);
+            importButton = new FlatButton(t, "Import reports…", ButtonKind.Secondary, Glyphs.Open);
             save.Click += (s, e) => { if (SaveFile != null) SaveFile(); };
             add.Click += (s, e) => { if (AddToDb != null) AddToDb(); };
             usb.Click += (s, e) => { if (SaveUsb != null) SaveUsb(); };
