@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using LanmeLio.Kit;
-using Encoding = System.Text.Encoding;
 
 namespace LanmeLio.Fleet
 {
@@ -238,7 +237,7 @@ namespace LanmeLio.Fleet
             {
                 FileInfo fi = new FileInfo(path);
                 // Files over 4 MiB (4,194,304 bytes) are never opened.
-                if (fi.Length > 4 * 1024 * 1024) { res.NotReports++; return; } // not a report
+                if (fi.Length > Codec.MaxFileBytes) { res.NotReports++; return; } // not a report
                 string text = Codec.ReadSmall(path);
                 if (path.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                 {
