@@ -223,8 +223,8 @@ namespace LanmeLio.Fleet
             // Hover indices refer to rows of the old page.
             hoverRow = -1;
 
-            TitleNote = Filtered ? view.Count + " of " + LanmeLio.Kit.Fmt.Plural(all.Count, "battery", "batteries")
-                                 : LanmeLio.Kit.Fmt.Plural(all.Count, "battery", "batteries");
+            TitleNote = Filtered ? view.Count + " of " + Fmt.Plural(all.Count, "battery", "batteries")
+                                 : Fmt.Plural(all.Count, "battery", "batteries");
             LayoutChildren();
             Invalidate();
             // Only filter, search, page and header-click changes ask the host to re-measure.
@@ -392,8 +392,8 @@ namespace LanmeLio.Fleet
             Ui.Stroke(g, search.Focused ? Palette.Indigo : Palette.Border, 1f, boxF, T.F(8));
             if (T.Icons != null)
             {
-                Size is_ = Ui.Measure("\uE721", T.Icons);
-                Ui.TextAt(g, "\uE721", T.Icons, Palette.Faint, box.Left + T.S(10), box.Top + (box.Height - is_.Height) / 2 + T.S(1));
+                Size iconSize = Ui.Measure("\uE721", T.Icons);
+                Ui.TextAt(g, "\uE721", T.Icons, Palette.Faint, box.Left + T.S(10), box.Top + (box.Height - iconSize.Height) / 2 + T.S(1));
             }
 
             // Column headers + their dividers.

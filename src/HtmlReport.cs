@@ -21,7 +21,7 @@ namespace LanmeLio.Fleet {
             List<int> cycleList = rows.Where(r => r.Cycles.HasValue).Select(r => r.Cycles.Value).ToList();
             // One laptop can report several batteries (see BatteryIndex), so laptops are counted
             // by distinct ReportId, not by row count.
-            int laptopParts = rows.Select(r => r.ReportId).Distinct().Count();
+            int laptops = rows.Select(r => r.ReportId).Distinct().Count();
 
             // The charset declaration is required because the page contains non-ASCII characters
             // such as ·, — and ›.
@@ -65,7 +65,7 @@ namespace LanmeLio.Fleet {
             sb.Append("<div><button class=\"print\" onclick=\"window.print()\">Print / Save as PDF</button></div></header>\n");
 
             sb.Append("<div class=\"tiles\">");
-            Tile(sb, "Batteries", rows.Count.ToString(CultureInfo.InvariantCulture), Kit.Fmt.Plural(laptopParts, "laptop", "laptops"), false);
+            Tile(sb, "Batteries", rows.Count.ToString(CultureInfo.InvariantCulture), Kit.Fmt.Plural(laptops, "laptop", "laptops"), false);
             // The empty-fleet guard avoids dividing by zero. For example, 3 of 40 batteries gives
             // 100.0 * 3 / 40 = 7.5.
             Tile(sb, "Need replacement", bad.ToString(CultureInfo.InvariantCulture), rows.Count > 0 ? Health.Pct(100.0 * bad / rows.Count) + " of the fleet" : "", bad > 0);

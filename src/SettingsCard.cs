@@ -101,11 +101,11 @@ namespace LanmeLio.Fleet
 
         // ---- layout ----------------------------------------------------------------------
 
-        private int Top0 { get { return Pad + TitleHeight; } }
+        private int FirstRowTop { get { return Pad + TitleHeight; } }
         /// <summary>
         /// The note sits below the two stepper rows.
         /// </summary>
-        private int NoteTop { get { return Top0 + RowH * 2 + T.S(2); } }
+        private int NoteTop { get { return FirstRowTop + RowH * 2 + T.S(2); } }
         private int NoteH(int width) { return Ui.WrappedHeight(RuleNote, T.Small, width - Pad * 2); }
 
         /// <summary>
@@ -144,8 +144,8 @@ namespace LanmeLio.Fleet
             // control inside, but never left of Pad.
             if (col + format.Width > Width - Pad) col = Math.Max(Pad, Width - Pad - format.Width);
 
-            wear.Location = new Point(col, Top0 + (RowH - wear.Height) / 2);
-            cycles.Location = new Point(col, Top0 + RowH + (RowH - cycles.Height) / 2);
+            wear.Location = new Point(col, FirstRowTop + (RowH - wear.Height) / 2);
+            cycles.Location = new Point(col, FirstRowTop + RowH + (RowH - cycles.Height) / 2);
             // the format segmented sits on its own row, aligned with the fields above it
             format.Location = new Point(col, FormatTop(Width) + (RowH - format.Height) / 2);
 
@@ -161,8 +161,8 @@ namespace LanmeLio.Fleet
             int lh = Ui.Measure("Ag", T.Body).Height;
             int usable = Width - Pad * 2;
 
-            Ui.TextFit(g, labels[0], T.Body, Palette.Text, Pad, Top0 + (RowH - lh) / 2, LabelWidth - T.S(8));
-            Ui.TextFit(g, labels[1], T.Body, Palette.Text, Pad, Top0 + RowH + (RowH - lh) / 2, LabelWidth - T.S(8));
+            Ui.TextFit(g, labels[0], T.Body, Palette.Text, Pad, FirstRowTop + (RowH - lh) / 2, LabelWidth - T.S(8));
+            Ui.TextFit(g, labels[1], T.Body, Palette.Text, Pad, FirstRowTop + RowH + (RowH - lh) / 2, LabelWidth - T.S(8));
             Ui.Wrapped(g, RuleNote, T.Small, Palette.Muted, new Rectangle(Pad, NoteTop, usable, NoteH(Width)));
 
             int formatY = FormatTop(Width);
