@@ -472,7 +472,7 @@ namespace LanmeLio.Fleet
             foreach (KeyValuePair<Col, Rectangle> cell in lay)
             {
                 Col c = cell.Key;
-                Rectangle r2 = cell.Value;
+                Rectangle area = cell.Value;
 
                 if (c.Link)
                 {
@@ -482,7 +482,7 @@ namespace LanmeLio.Fleet
                     // using accepts null, so the underline font is created only for the hovered
                     // link and disposed after drawing.
                     using (Font f = hot ? new Font(T.Button, FontStyle.Underline) : null)
-                        Ui.TextFit(g, caption, f ?? T.Button, Palette.Indigo, r2.Right - Math.Min(r2.Width, sz.Width), y + (RowHeight - sz.Height) / 2, r2.Width);
+                        Ui.TextFit(g, caption, f ?? T.Button, Palette.Indigo, area.Right - Math.Min(area.Width, sz.Width), y + (RowHeight - sz.Height) / 2, area.Width);
                     continue;
                 }
 
@@ -490,55 +490,55 @@ namespace LanmeLio.Fleet
                 switch (c.Sort.Value)
                 {
                     case SortBy.Status:
-                        Ui.Chip(g, T, Health.VerdictText(v), Health.ToneOf(v), r2.Left, y + (RowHeight - Ui.ChipHeight(T)) / 2);
+                        Ui.Chip(g, T, Health.VerdictText(v), Health.ToneOf(v), area.Left, y + (RowHeight - Ui.ChipHeight(T)) / 2);
                         break;
 
                     case SortBy.Label:
                         if (!string.IsNullOrEmpty(r.AssetTag))
                         {
-                            Ui.TextFit(g, r.AssetTag, T.BodyBold, Palette.Text, r2.Left, top, r2.Width);
+                            Ui.TextFit(g, r.AssetTag, T.BodyBold, Palette.Text, area.Left, top, area.Width);
                             // The battery index is shown only from 2 up, so a laptop's first
                             // battery gets no suffix.
                             Ui.TextFit(g, r.ReportId + (r.BatteryIndex > 1 ? " · #" + r.BatteryIndex : ""), T.Small, Palette.Faint,
-                                r2.Left, top + lh.Height + T.S(1), r2.Width);
+                                area.Left, top + lh.Height + T.S(1), area.Width);
                         }
                         else
                         {
-                            Ui.TextFit(g, r.ReportId, T.Body, Palette.Text, r2.Left, top, r2.Width);
+                            Ui.TextFit(g, r.ReportId, T.Body, Palette.Text, area.Left, top, area.Width);
                             Ui.TextFit(g, "no asset tag" + (r.BatteryIndex > 1 ? " · #" + r.BatteryIndex : ""), T.Small, Palette.Faint,
-                                r2.Left, top + lh.Height + T.S(1), r2.Width);
+                                area.Left, top + lh.Height + T.S(1), area.Width);
                         }
                         break;
 
                     case SortBy.Laptop:
-                        Ui.TextFit(g, r.Laptop, T.BodyBold, Palette.Text, r2.Left, string.IsNullOrEmpty(r.ProductCode) ? single : top, r2.Width);
+                        Ui.TextFit(g, r.Laptop, T.BodyBold, Palette.Text, area.Left, string.IsNullOrEmpty(r.ProductCode) ? single : top, area.Width);
                         if (!string.IsNullOrEmpty(r.ProductCode))
-                            Ui.TextFit(g, r.ProductCode, T.Small, Palette.Faint, r2.Left, top + lh.Height + T.S(1), r2.Width);
+                            Ui.TextFit(g, r.ProductCode, T.Small, Palette.Faint, area.Left, top + lh.Height + T.S(1), area.Width);
                         break;
 
                     case SortBy.Part:
-                        Ui.TextFit(g, r.PartName ?? "—", T.Body, Palette.Text, r2.Left, string.IsNullOrEmpty(r.Manufacturer) ? single : top, r2.Width);
+                        Ui.TextFit(g, r.PartName ?? "—", T.Body, Palette.Text, area.Left, string.IsNullOrEmpty(r.Manufacturer) ? single : top, area.Width);
                         if (!string.IsNullOrEmpty(r.Manufacturer))
-                            Ui.TextFit(g, r.Manufacturer, T.Small, Palette.Faint, r2.Left, top + lh.Height + T.S(1), r2.Width);
+                            Ui.TextFit(g, r.Manufacturer, T.Small, Palette.Faint, area.Left, top + lh.Height + T.S(1), area.Width);
                         break;
 
                     case SortBy.Chemistry:
-                        Ui.TextFit(g, r.Chemistry ?? "—", T.Body, Palette.Muted, r2.Left, single, r2.Width);
+                        Ui.TextFit(g, r.Chemistry ?? "—", T.Body, Palette.Muted, area.Left, single, area.Width);
                         break;
 
                     case SortBy.Design:
-                        RightText(g, Health.Wh(r.DesignMWh), T.Body, Palette.Muted, r2, single);
+                        RightText(g, Health.Wh(r.DesignMWh), T.Body, Palette.Muted, area, single);
                         break;
 
                     case SortBy.Full:
-                        RightText(g, Health.Wh(r.FullMWh), T.Body, Palette.Text, r2, single);
+                        RightText(g, Health.Wh(r.FullMWh), T.Body, Palette.Text, area, single);
                         break;
 
                     case SortBy.Wear:
                     {
                         if (r.Wear == null)
                         {
-                            RightText(g, "—", T.BodyBold, Palette.Faint, r2, single);
+                            RightText(g, "—", T.BodyBold, Palette.Faint, area, single);
                             break;
                         }
                         // Wear within 0.05 points under the threshold already counts as worn. The
@@ -552,9 +552,9 @@ namespace LanmeLio.Fleet
                         // The width of "100%" is reserved whatever the value, so every row's bar
                         // ends at the same x.
                         int pw = Ui.Measure("100%", T.BodyBold).Width;
-                        RightText(g, pct, T.BodyBold, worn || close ? Palette.Ink(wt) : Palette.Text, r2, single);
-                        float barW = Math.Max(T.F(20), r2.Width - pw - T.F(12));
-                        RectangleF bar = new RectangleF(r2.Right - pw - T.F(8) - barW, y + RowHeight / 2f - T.F(3), barW, T.F(6));
+                        RightText(g, pct, T.BodyBold, worn || close ? Palette.Ink(wt) : Palette.Text, area, single);
+                        float barW = Math.Max(T.F(20), area.Width - pw - T.F(12));
+                        RectangleF bar = new RectangleF(area.Right - pw - T.F(8) - barW, y + RowHeight / 2f - T.F(3), barW, T.F(6));
                         // The bar is scaled against 60% wear, so 30% fills half of it.
                         Ui.Bar(g, bar, r.Wear.Value / 60.0, Palette.Of(wt), Palette.Track);
                         break;
@@ -565,14 +565,14 @@ namespace LanmeLio.Fleet
                         // High means strictly above the cycle threshold.
                         bool high = r.Cycles != null && r.Cycles.Value > settings.CycleThreshold;
                         RightText(g, r.Cycles != null ? r.Cycles.Value.ToString("N0", System.Globalization.CultureInfo.InvariantCulture) : "—", high ? T.BodyBold : T.Body,
-                            high ? Palette.Ink(Tone.Bad) : (r.Cycles != null ? Palette.Text : Palette.Faint), r2, single);
+                            high ? Palette.Ink(Tone.Bad) : (r.Cycles != null ? Palette.Text : Palette.Faint), area, single);
                         break;
                     }
 
                     case SortBy.Tested:
                         // DateTime.MinValue marks an unknown test time and shows as a dash.
                         RightText(g, r.TestedUtc == DateTime.MinValue ? "—" : r.TestedUtc.ToLocalTime().ToString("d MMM yyyy", System.Globalization.CultureInfo.InvariantCulture),
-                            T.Small, Palette.Muted, r2, single + T.S(1));
+                            T.Small, Palette.Muted, area, single + T.S(1));
                         break;
                 }
             }
